@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MyGenarator
+{
+    public partial class App
+    {
+    }
+}
