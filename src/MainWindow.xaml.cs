@@ -48,13 +48,14 @@ namespace MyGenarator
 
         private void BtnContinue_Click(object sender, RoutedEventArgs e)
         {
-            // Even after DoContinue runs, the note text below is still set, because there is no
-            // return.
             if (CmbDBlist.SelectedItem != null && IsValid())
             {
                 DoContinue();
             }
-            TxtNote.Text = $"请先选择一个数据库。";
+            else if (CmbDBlist.SelectedItem == null)
+            {
+                TxtNote.Text = $"请先选择一个数据库。";
+            }
         }
 
         private void TxtLink_MouseDown(object sender, MouseButtonEventArgs e)
