@@ -28,7 +28,7 @@ namespace MyGenarator.Stubs
         private const int PacketSize = 4096;
 
         /// <summary>
-        /// Collation sent with each NVARCHAR column: Latin1_General, case-insensitive.
+        /// Collation sent with each NVARCHAR column: SQL_Latin1_General_CP1_CI_AS.
         /// </summary>
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
@@ -162,22 +162,21 @@ namespace MyGenarator.Stubs
         /// </summary>
         private static async Task SendAsync(Stream stream, byte[] reply)
         {
+            var offset = 0;
             byte packetId = 1;
-            for (var offset = 0; offset == 0 || offset < reply.Length; packetId++)
+            do
             {
                 var size = Math.Min(PacketSize - 8, reply.Length - offset);
-                var last = offset + size >= reply.Length;
                 var packet = new byte[size + 8];
                 packet[0] = TabularResult;
-                packet[1] = (byte)(last ? 0x01 : 0x00);
+                packet[1] = (byte)(offset + size == reply.Length ? 0x01 : 0x00);
                 packet[2] = (byte)(packet.Length >> 8);
                 packet[3] = (byte)packet.Length;
-                packet[6] = packetId;
+                packet[6] = packetId++;
                 Array.Copy(reply, offset, packet, 8, size);
                 await stream.WriteAsync(packet);
                 offset += size;
-                if (last) break;
-            }
+            } while (offset < reply.Length);
         }
 
         #endregion
@@ -341,7 +340,7 @@ namespace MyGenarator.Stubs
             {
                 _writer.Write((byte)1);
                 _writer.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-                BVarChar("Microsoft SQL Server");
+                BVarChar("SqlServerStandIn");
                 _writer.Write(new byte[] { 16, 0, 0, 0 });
             });
 

@@ -60,7 +60,7 @@ namespace MyGenarator.Tests
             Program.Connstr = "set";
             var dt = SqlUtility.GetDataTableBySqlStr(ConnStr("wrong"), "Select Name From Master..sysdatabases", out var errMsg);
             Assert.Null(dt);
-            Assert.NotEmpty(errMsg);
+            Assert.Contains(_server["Id"].ToString(), errMsg);
             Assert.Equal("", Program.Connstr);
         }
     }
