@@ -262,6 +262,7 @@ namespace MyGenarator.Stubs
             {
                 await using var command = new NpgsqlCommand(sql, pg);
                 await using var reader = await command.ExecuteReaderAsync();
+                bool more;
                 do
                 {
                     var rows = 0L;
@@ -278,9 +279,9 @@ namespace MyGenarator.Stubs
                             rows++;
                         }
                     }
-                    reply.Done(DoneCount | DoneMore, rows);
-                } while (await reader.NextResultAsync());
-                reply.ClearLastMore();
+                    more = await reader.NextResultAsync();
+                    reply.Done((ushort)(more ? DoneCount | DoneMore : DoneCount), rows);
+                } while (more);
             }
             catch (PostgresException e)
             {
@@ -302,7 +303,6 @@ namespace MyGenarator.Stubs
         {
             private readonly MemoryStream _stream = new MemoryStream();
             private readonly BinaryWriter _writer;
-            private long _lastDone = -1;
 
             public Tokens() => _writer = new BinaryWriter(_stream, Encoding.Unicode);
 
@@ -389,20 +389,10 @@ namespace MyGenarator.Stubs
 
             public void Done(ushort status, long rows)
             {
-                _lastDone = _stream.Position;
                 _writer.Write(DoneToken);
                 _writer.Write(status);
                 _writer.Write((ushort)0);
                 _writer.Write(rows);
-            }
-
-            /// <summary>
-            /// The last DONE of a batch has no DONE_MORE.
-            /// </summary>
-            public void ClearLastMore()
-            {
-                var buffer = _stream.GetBuffer();
-                buffer[_lastDone + 1] &= unchecked((byte)~DoneMore);
             }
         }
 
