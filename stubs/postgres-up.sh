@@ -10,8 +10,19 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
 fi
 version=$(ls /usr/lib/postgresql | sort -V | tail -1)
 [ -d "/etc/postgresql/$version/main" ] || pg_createcluster "$version" main >/dev/null
-pg_ctlcluster "$version" main status >/dev/null 2>&1 || pg_ctlcluster "$version" main start
-for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
+# A server left over from an earlier run may still be going down (or be stopped) when this starts:
+# wait for one that accepts connections, start the cluster whenever none is running, and stop a
+# running one that has not answered for 20 seconds.
+for i in $(seq 60); do
+  pg_isready -q && break
+  if ! pg_ctlcluster "$version" main status >/dev/null 2>&1; then
+    pg_ctlcluster "$version" main start || true
+  elif [ "$i" = 20 ]; then
+    pg_ctlcluster "$version" main stop -m immediate || true
+  fi
+  sleep 1
+done
+pg_isready || { tail -n 20 "/var/log/postgresql/postgresql-$version-main.log"; exit 1; }
 
 user=$(sed -n 's#.*<Id>\(.*\)</Id>.*#\1#p' src/Data.xml | head -1)
 password=$(sed -n 's#.*<Pwd>\(.*\)</Pwd>.*#\1#p' src/Data.xml | head -1)
