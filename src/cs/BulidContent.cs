@@ -66,9 +66,9 @@ namespace MyGenarator.cs
 
         public override string FormatEntityStr()
         {
-            // Every "DateTime" text becomes nullable, including a DateTime already inside a longer
-            // type name; for example "DateTime?" would become "DateTime??".
-            EntityStr = EntityStr.Replace("DateTime", "DateTime?");
+            // Only the property type DateTime becomes nullable; "DateTime?", a longer type name and
+            // a property name that holds "DateTime" stay as they are.
+            EntityStr = EntityStr.Replace("public DateTime ", "public DateTime? ");
             var sb = new System.Text.StringBuilder();
             sb.Append(' ', 8);
             sb.Append($"{EntityStr}\r\n");
@@ -254,10 +254,15 @@ namespace MyGenarator.cs
             sb.Append(' ', 12);
             sb.Append("}\r\n");
 
+            // Insert and Select return from inside the try, so the connection is closed in finally.
             sb.Append(' ', 12);
-            // Update and Delete break out of the switch to this point; Insert and Select return
-            // early without reaching Close.
+            sb.Append("finally\r\n");
+            sb.Append(' ', 12);
+            sb.Append("{\r\n");
+            sb.Append(' ', 16);
             sb.Append("conn.Close();\r\n");
+            sb.Append(' ', 12);
+            sb.Append("}\r\n");
             sb.Append(' ', 12);
             sb.Append("return null;\r\n");
 
@@ -346,10 +351,10 @@ namespace MyGenarator.cs
             //插入的时候如果有自动主键先不插入
             if (!string.IsNullOrEmpty(Primarykey))
             {
-                // The key is removed only if its line appears exactly as "Key = \"\" ," with that
-                // spacing, which FormatEntityStr produces; any other spacing leaves the key in
-                // place.
-                sb.Append($"{OriWholeStr.Replace($"{Primarykey} = \"\" ,", "")}");
+                // The key is removed only if its line appears exactly as " Key = \"\" ," with that
+                // spacing, which FormatEntityStr produces; the leading space keeps a column whose
+                // name ends with the key's name (ParentId for Id) in place.
+                sb.Append($"{OriWholeStr.Replace($" {Primarykey} = \"\" ,", "")}");
             }
             else
             {
@@ -477,9 +482,8 @@ namespace MyGenarator.cs
             sb.Append(' ', 4);
             sb.Append("<tr> \r\n");
             sb.Append(' ', 8);
-            // A ", " is added after the cell content, so any text that EntityStr holds ends up
-            // inside the HTML row.
-            sb.Append($"{EntityStr}, \r\n");
+            // EntityStr holds the column's cell; any text that it holds ends up inside the HTML row.
+            sb.Append($"{EntityStr} \r\n");
             sb.Append(' ', 8);
             sb.Append("<td></td> \r\n");
             sb.Append(' ', 4);

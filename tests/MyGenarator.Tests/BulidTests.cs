@@ -36,6 +36,7 @@ namespace MyGenarator.Tests
         [Fact]
         public void CSharpEntityMapsTypesAndMakesDateTimeNullable()
         {
+            _columnDt.Rows.Add("Users", "UpdateDateTime", "nvarchar", "20");
             var text = Bulid(0);
             Assert.Contains("namespace Shop.Model", text);
             Assert.Contains("public class ModelUsers", text);
@@ -43,6 +44,7 @@ namespace MyGenarator.Tests
             Assert.Contains("public string Name {get; set;}", text);
             Assert.Contains("public byte[] Photo {get; set;}", text);
             Assert.Contains("public DateTime? Created {get; set;}", text);
+            Assert.Contains("public string UpdateDateTime {get; set;}", text);
             Assert.DoesNotContain("Text", text);
         }
 
@@ -86,6 +88,8 @@ namespace MyGenarator.Tests
             Assert.Contains("namespace Shop.DAL", text);
             Assert.Contains("public object DoUsers(Model.ModelUsers obj, out string errMsg)", text);
             Assert.Contains("SetSqlParameters.GetCmd(conn, out cmd, obj, \"TableUsers\");", text);
+            // Insert and Select return inside the try; the connection must still be closed.
+            Assert.Matches(@"finally\s*\{\s*conn\.Close\(\);", text);
         }
 
         [Fact]
@@ -99,9 +103,11 @@ namespace MyGenarator.Tests
         [Fact]
         public void BackEndDropsTheKeyFromInsertOnly()
         {
+            _columnDt.Rows.Add("Users", "ParentId", "int", null);
             var parts = Bulid(4).Split("--------- 删除记录的代码 ---------");
-            Assert.DoesNotContain("Id = \"\" ,", parts[0]);
+            Assert.DoesNotContain(" Id = \"\" ,", parts[0]);
             Assert.Contains("Name = \"\" ,", parts[0]);
+            Assert.Contains("ParentId = \"\" ,", parts[0]);
             Assert.Contains("Id = \"\" ,", parts[1].Split("--------- 修改记录的代码 ---------")[1]);
         }
 
