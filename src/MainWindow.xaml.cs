@@ -253,9 +253,10 @@ namespace MyGenarator
                     Program.SelectedDbServer = CmbDbServer.Text;
                 }
                 Program.SelectedDb = CmbDBlist.SelectedItem.ToString();
-                // This connection string always uses SQL login with the entered name and password,
-                // even if the list was fetched with SSPI.
-                Program.Connstr = $"{string.Format(template, Program.SelectedDbServer, Program.SelectedDb, TxtName.Text, TxtPwd.Password)}";
+                // As in GetDbList, the login name MachineName\UserName means Windows authentication.
+                Program.Connstr = TxtName.Text.Equals($"{Environment.MachineName}\\{Environment.UserName}")
+                    ? string.Format("Data Source={0};Initial Catalog={1};Trusted_Connection=SSPI", Program.SelectedDbServer, Program.SelectedDb)
+                    : $"{string.Format(template, Program.SelectedDbServer, Program.SelectedDb, TxtName.Text, TxtPwd.Password)}";
             } 
             #endregion
             //跳转
