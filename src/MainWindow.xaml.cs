@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -170,10 +171,10 @@ namespace MyGenarator
             }
             else
             {
-                var connectionTemplate = "Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3}";
-                // Values are inserted without escaping, so a ';' in the password or login would
-                // split the connection string.
-                sqlCon = $"{string.Format(connectionTemplate, dataSource, inCa, uid, pwd)}";
+                var connectionTemplate = "Data Source={0};Initial Catalog={1};Persist Security Info=True";
+                // The login and password go through SqlConnectionStringBuilder, so a ';' or '=' in
+                // them stays part of the value.
+                sqlCon = new SqlConnectionStringBuilder(string.Format(connectionTemplate, dataSource, inCa)) { UserID = uid, Password = pwd }.ConnectionString;
             }
             // The query reads sysdatabases in Master, so the list includes system databases, in
             // the order the server returns them.
@@ -224,7 +225,7 @@ namespace MyGenarator
         private void DoContinue()
         {
             #region 设置服务器  数据库 连接字符串三个公有静态变量
-            var template = "Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3}";
+            var template = "Data Source={0};Initial Catalog={1};Persist Security Info=True";
             
             // Because the condition requires SelectedItem to be non-null, a "(local)" that was
             // only typed falls through to the SQL login branch.
@@ -256,7 +257,7 @@ namespace MyGenarator
                 // As in GetDbList, the login name MachineName\UserName means Windows authentication.
                 Program.Connstr = TxtName.Text.Equals($"{Environment.MachineName}\\{Environment.UserName}")
                     ? string.Format("Data Source={0};Initial Catalog={1};Trusted_Connection=SSPI", Program.SelectedDbServer, Program.SelectedDb)
-                    : $"{string.Format(template, Program.SelectedDbServer, Program.SelectedDb, TxtName.Text, TxtPwd.Password)}";
+                    : new SqlConnectionStringBuilder(string.Format(template, Program.SelectedDbServer, Program.SelectedDb)) { UserID = TxtName.Text, Password = TxtPwd.Password }.ConnectionString;
             } 
             #endregion
             //跳转
