@@ -24,8 +24,7 @@ namespace MyGenarator.cs
                 try
                 {
                     if (sqlConn.State == ConnectionState.Closed) sqlConn.Open();
-                    string mSqlCommand = sqlstr;
-                    SqlCommand mSqlCom= new SqlCommand(mSqlCommand, sqlConn);
+                    SqlCommand mSqlCom= new SqlCommand(sqlstr, sqlConn);
                     SqlDataAdapter mSqlDatAdapter = new SqlDataAdapter(mSqlCom);
                     mSqlDatAdapter.Fill(dt);
                   
