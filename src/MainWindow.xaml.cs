@@ -18,8 +18,6 @@ namespace MyGenarator
         /// </summary>
         public DataTable ServerDt { get; set; } 
 
-        private string _sqlstr;
-        
         #endregion
 
         #region Constructor
@@ -55,7 +53,7 @@ namespace MyGenarator
             }
             else if (CmbDBlist.SelectedItem == null)
             {
-                TxtNote.Text = $"请先选择一个数据库。";
+                TxtNote.Text = "请先选择一个数据库。";
             }
         }
 
@@ -167,7 +165,7 @@ namespace MyGenarator
             // MachineName\UserName match uses SSPI.
             if (TxtName.Text.Equals($"{Environment.MachineName}\\{Environment.UserName}"))
             {
-                sqlCon = $"Data Source={dataSource};Initial Catalog={"Master"};Trusted_Connection=SSPI";
+                sqlCon = $"Data Source={dataSource};Initial Catalog=Master;Trusted_Connection=SSPI";
             }
             else
             {
@@ -178,8 +176,7 @@ namespace MyGenarator
             }
             // The query reads sysdatabases in Master, so the list includes system databases, in
             // the order the server returns them.
-            _sqlstr = "Select Name From Master..sysdatabases";
-            return SqlUtility.GetDataTableBySqlStr(sqlCon, _sqlstr, out errMsg);
+            return SqlUtility.GetDataTableBySqlStr(sqlCon, "Select Name From Master..sysdatabases", out errMsg);
         }
 
         /// <summary>
