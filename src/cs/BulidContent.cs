@@ -354,14 +354,14 @@ namespace MyGenarator.cs
                 // The key is removed only if its line appears exactly as " Key = \"\" ," with that
                 // spacing, which FormatEntityStr produces; the leading space keeps a column whose
                 // name ends with the key's name (ParentId for Id) in place.
-                sb.Append($"{OriWholeStr.Replace($" {Primarykey} = \"\" ,", "")}");
+                sb.Append(OriWholeStr.Replace($" {Primarykey} = \"\" ,", ""));
             }
             else
             {
                 // Only this branch adds a newline after "{"; in the branch above, the line break
                 // is expected to come from OriWholeStr.
                 sb.Append("\r\n");
-                sb.Append($"{OriWholeStr}");
+                sb.Append(OriWholeStr);
             }
             
             sb.Append(' ', 8);
@@ -409,7 +409,7 @@ namespace MyGenarator.cs
             sb.Append(' ', 4);
             sb.Append("{");
             sb.Append("\r\n");
-            sb.Append($"{OriWholeStr}");
+            sb.Append(OriWholeStr);
             sb.Append(' ', 8);
             sb.Append("Action = \"Update\" \r\n");
             sb.Append(' ', 4);
@@ -471,7 +471,7 @@ namespace MyGenarator.cs
         {
             var sb = new System.Text.StringBuilder();
             sb.Append("<table  class=\"\" cellspacing=\"\" > \r\n");
-            sb.Append($"{OriWholeStr}");
+            sb.Append(OriWholeStr);
             sb.Append("</table>");
             return sb.ToString();
         }
@@ -500,7 +500,7 @@ namespace MyGenarator.cs
         public override string BulidContent()
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append($"{OriWholeStr}");
+            sb.Append(OriWholeStr);
             return sb.ToString();
         }
 
